@@ -1,0 +1,11 @@
+namespace QVSImageService.My
+{
+    [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
+    [System.CodeDom.Compiler.GeneratedCode("MyTemplate","10.0.0.0")]
+    class MyApplication : Microsoft.VisualBasic.ApplicationServices.ConsoleApplicationBase
+    {
+        public MyApplication()
+        {
+        }
+    }
+}
