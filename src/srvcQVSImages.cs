@@ -90,6 +90,9 @@ namespace QVSImageService
         private QVSEventsHandler.QVSEventsHandler classEventLog;
         private Thread workerThread;
         private Thread workerThreadIJob;
+        // The worker's diagnostics file, held open while it runs; the job launchers write their
+        // errors to it as well.
+        private TextWriter fsLog;
 
         private static ManualResetEvent pause = new ManualResetEvent(false);
 
@@ -178,7 +181,6 @@ namespace QVSImageService
             classElements cElements = default(classElements);
             List<string> imgJobsList = new List<string>();
             string imgJob = "";
-            StreamWriter fsLog = null;
 
             try
             {
@@ -189,7 +191,7 @@ namespace QVSImageService
                 {
                     My.MyProject.Computer.FileSystem.DeleteFile(objQVS.ApplicationDataFolder + @"\Logs\svcImgDiagnostics.txt");
                 }
-                fsLog = new StreamWriter(objQVS.ApplicationDataFolder + @"\Logs\svcImgDiagnostics.txt", false);
+                fsLog = TextWriter.Synchronized(new StreamWriter(objQVS.ApplicationDataFolder + @"\Logs\svcImgDiagnostics.txt", false));
                 fsLog.WriteLine("QVS Image Work Thread - Initialising the worker thread. (2100)  @ " + DateAndTime.Now);
 
                 // BUILD CLASS LIST
@@ -409,7 +411,6 @@ namespace QVSImageService
             // Job Launcher
             QVSConfiguration.QVSConfig objQVS = new QVSConfiguration.QVSConfig();
             bool blnLogging = false;
-            StreamWriter fsAux = null;
             // The logging flag is read before the try block, so an error while starting the job
             // thread is written to the diagnostics file only when this flag is true; otherwise it
             // is dropped.
@@ -429,9 +430,7 @@ namespace QVSImageService
                 Exception e = ex;
                 if (blnLogging == true)
                 {
-                    fsAux = new StreamWriter(objQVS.ApplicationDataFolder + @"\Logs\svcImgDiagnostics.txt", true);
-                    fsAux.WriteLine("Launch Image Routine - Error: " + e.Message + " @ " + DateAndTime.Now);
-                    fsAux.Close();
+                    fsLog.WriteLine("Launch Image Routine - Error: " + e.Message + " @ " + DateAndTime.Now);
                 }
                 ProjectData.ClearProjectError();
             }
@@ -447,7 +446,6 @@ namespace QVSImageService
             ImageDownloadClass.ImageDownloadController objImgDown = new ImageDownloadClass.ImageDownloadController();
             QVSConfiguration.QVSConfig objQVS = new QVSConfiguration.QVSConfig();
             bool blnLogging = false;
-            StreamWriter fsAux = null;
             // Download errors are written to the diagnostics file only when this flag is true;
             // otherwise they are dropped and the scheduler keeps running.
             blnLogging = Conversions.ToBoolean(objQVS.GetParameterForID(QVSConfiguration.EnumSets.PValues.pvSVC_IMAGE));
@@ -462,9 +460,7 @@ namespace QVSImageService
                 Exception e = ex;
                 if (blnLogging == true)
                 {
-                    fsAux = new StreamWriter(objQVS.ApplicationDataFolder + @"\Logs\svcImgDiagnostics.txt", true);
-                    fsAux.WriteLine("Image Job Launcher Routine - Error: " + e.Message + " @ " + DateAndTime.Now);
-                    fsAux.Close();
+                    fsLog.WriteLine("Image Job Launcher Routine - Error: " + e.Message + " @ " + DateAndTime.Now);
                 }
                 ProjectData.ClearProjectError();
             }
