@@ -94,7 +94,7 @@ namespace QVSImageService
         // errors to it as well.
         private TextWriter fsLog;
 
-        private static ManualResetEvent pause = new ManualResetEvent(false);
+        private static ManualResetEvent pause = new ManualResetEvent(true);
 
         protected override void OnStart(string[] args)
         {
@@ -148,7 +148,7 @@ namespace QVSImageService
         {
             if (workerThread != null)
             {
-                if (workerThread.IsAlive && (workerThread.ThreadState & global::System.Threading.ThreadState.Suspended | global::System.Threading.ThreadState.SuspendRequested) == 0)
+                if (workerThread.IsAlive && (workerThread.ThreadState & (global::System.Threading.ThreadState.Suspended | global::System.Threading.ThreadState.SuspendRequested)) == 0)
                 {
                     pause.Reset();
                     Thread.Sleep(5000);
@@ -386,6 +386,7 @@ namespace QVSImageService
 
                         // This means we can pause/stop the service during the 60-second lapse
                         Thread.Sleep(60000);
+                        pause.WaitOne();
                     }
                     else
                     {
