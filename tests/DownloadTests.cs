@@ -1,6 +1,4 @@
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -30,10 +28,7 @@ namespace QVSImageService.Tests
         [Fact]
         public void FailedDownloadIsLoggedAndTheSchedulerGoesOn()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int closedPort = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int closedPort = WebSource.FreePort();
             using (WebSource web = new WebSource())
             {
                 Data.Reset();

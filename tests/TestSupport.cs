@@ -73,13 +73,7 @@ namespace QVSImageService.Tests
                 name, url, lapse, delay, dayMode, dayInterval, startHour, endHour);
         }
 
-        public static string Diagnostics()
-        {
-            using (StreamReader reader = new StreamReader(new FileStream(DiagnosticsFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-            {
-                return reader.ReadToEnd();
-            }
-        }
+        public static string Diagnostics() { return File.ReadAllText(DiagnosticsFile); }
 
         // The current UTC time, kept clear of a minute's end and of midnight, so that the worker's
         // first tick falls in the same minute, hour and day.
@@ -132,13 +126,19 @@ namespace QVSImageService.Tests
 
         public WebSource()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            prefix = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-            probe.Stop();
+            prefix = "http://127.0.0.1:" + FreePort() + "/";
             listener.Prefixes.Add(prefix);
             listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        public static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public int Requests { get { return requests; } }
