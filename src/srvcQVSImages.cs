@@ -182,6 +182,8 @@ namespace QVSImageService
             List<string> imgJobsList = new List<string>();
             string imgJob = "";
 
+            // Until the diagnostics file is open, the catches below write to no file.
+            fsLog = TextWriter.Null;
             try
             {
 
@@ -204,15 +206,17 @@ namespace QVSImageService
                     intSleepTime = objQVS.ImageLapseTime(imgJob);
                     if (intSleepTime > 1440)
                     {
+                        // Lapses over a day stay in minutes too. The minute test's cycle restarts at
+                        // midnight UTC, so such a job runs once a day at 00:00; DayMode picks the days.
                         if (intSleepTime > 43200)
                         {
-                            // This is in months
-                            cElements.lapseTime = (int)Math.Round(intSleepTime / 1000.0d / 60.0d);
+                            // More than a month
+                            cElements.lapseTime = intSleepTime;
                         }
                         else
                         {
-                            // This is in days
-                            cElements.lapseTime = (int)Math.Round(intSleepTime / 60.0d);
+                            // More than a day
+                            cElements.lapseTime = intSleepTime;
                         }
                     }
                     else
@@ -404,7 +408,11 @@ namespace QVSImageService
                 fsLog.WriteLine("QVS Image Work Thread - Exiting thread (2190)  @ " + DateAndTime.Now);
                 ProjectData.ClearProjectError();
             }
-            fsLog.Close();
+            finally
+            {
+                // The abort is raised again at the end of the catch, so the file is closed here.
+                fsLog.Close();
+            }
         }
 
         private void LaunchImage(string JobClass)

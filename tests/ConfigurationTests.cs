@@ -9,12 +9,12 @@ namespace QVSImageService.Tests
     public class ConfigurationTests
     {
         [Fact]
-        public void BuildingTheJobListAddsEachJobOrEndsTheWorkerWithoutAFile()
+        public void BuildingTheJobListAddsEachJobOrEndsTheWorkerWithoutAFileOrLogsFolder()
         {
             using (WebSource web = new WebSource())
             {
                 Data.Reset();
-                Data.WriteConfig(false, Data.Job("Radar", web.Url("Radar.png"), 1, 0), Data.Job("Chart", web.Url("Chart.png"), 2880, 5));
+                Data.WriteConfig(false, Data.Job("Radar", web.Url("Radar.png"), 1, 0), Data.Job("Chart", web.Url("Chart.png"), 2880, 5), Data.Job("Season", web.Url("Season.png"), 86400, 5));
                 TestService service = new TestService();
                 Thread worker = service.RunWorker();
                 Assert.True(Data.WaitFor(() => File.Exists(Data.Image("Radar.png")), 10));
@@ -22,13 +22,27 @@ namespace QVSImageService.Tests
 
                 string log = Data.Diagnostics();
                 Assert.Contains("Added Image Class Radar with lapse time = 1 and delay time = 0", log);
-                // Lapse times over a day are taken in hours.
-                Assert.Contains("Added Image Class Chart with lapse time = 48 and delay time = 5", log);
+                // Lapse times over a day or a month stay in minutes.
+                Assert.Contains("Added Image Class Chart with lapse time = 2880 and delay time = 5", log);
+                Assert.Contains("Added Image Class Season with lapse time = 86400 and delay time = 5", log);
             }
 
             Data.Reset();
             new TestService().ServiceWorkerMethod();
             Assert.Contains("A error occur in the initialisation  (2180) [Could not find file", Data.Diagnostics());
+
+            // With a file where the Logs folder belongs, the folder can't be made nor the
+            // diagnostics file opened, and the worker still ends without an error.
+            Directory.Delete(Data.Folder + @"\Logs", true);
+            File.WriteAllText(Data.Folder + @"\Logs", "");
+            try
+            {
+                new TestService().ServiceWorkerMethod();
+            }
+            finally
+            {
+                File.Delete(Data.Folder + @"\Logs");
+            }
         }
 
         [Fact]

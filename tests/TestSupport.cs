@@ -34,13 +34,11 @@ namespace QVSImageService.Tests
             return worker;
         }
 
-        // Aborts the worker as OnStop does; the abort leaves its diagnostics file open and
-        // unflushed, so it is closed here.
+        // Aborts the worker as OnStop does; the worker closes its diagnostics file as it ends.
         public void EndWorker(Thread worker)
         {
             worker.Abort();
             worker.Join();
-            ((TextWriter)typeof(srvcQVSImages).GetField("fsLog", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(this)).Close();
         }
     }
 
