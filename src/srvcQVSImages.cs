@@ -120,8 +120,7 @@ namespace QVSImageService
             {
                 // Stopping here aborts any worker that was started before the failure.
                 ProjectData.SetProjectError(ex);
-                Exception e = ex;
-                WriteLogEntry("An error occured starting the worker thread operation: " + e.Message, QVSLogEntryType.Warning, 2999);
+                WriteLogEntry("An error occured starting the worker thread operation: " + ex.Message, QVSLogEntryType.Warning, 2999);
                 OnStop();
                 ProjectData.ClearProjectError();
             }
@@ -238,8 +237,7 @@ namespace QVSImageService
             {
                 // Jobs added before the failure stay in the list and are still scheduled.
                 ProjectData.SetProjectError(ex);
-                Exception e = ex;
-                fsLog.WriteLine("QVS Image Work Thread - A error occur in the initialisation  (2180) [" + e.Message + "] @ " + DateAndTime.Now);
+                fsLog.WriteLine("QVS Image Work Thread - A error occur in the initialisation  (2180) [" + ex.Message + "] @ " + DateAndTime.Now);
                 ProjectData.ClearProjectError();
             }
 
@@ -269,8 +267,7 @@ namespace QVSImageService
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception e = ex;
-                fsLog.WriteLine("QVS Image Work Thread - A error occur in the immediate launch (2185): [" + e.Message + "] @ " + DateAndTime.Now);
+                fsLog.WriteLine("QVS Image Work Thread - A error occur in the immediate launch (2185): [" + ex.Message + "] @ " + DateAndTime.Now);
                 ProjectData.ClearProjectError();
             }
 
@@ -436,10 +433,9 @@ namespace QVSImageService
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception e = ex;
                 if (blnLogging == true)
                 {
-                    fsLog.WriteLine("Launch Image Routine - Error: " + e.Message + " @ " + DateAndTime.Now);
+                    fsLog.WriteLine("Launch Image Routine - Error: " + ex.Message + " @ " + DateAndTime.Now);
                 }
                 ProjectData.ClearProjectError();
             }
@@ -466,10 +462,9 @@ namespace QVSImageService
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception e = ex;
                 if (blnLogging == true)
                 {
-                    fsLog.WriteLine("Image Job Launcher Routine - Error: " + e.Message + " @ " + DateAndTime.Now);
+                    fsLog.WriteLine("Image Job Launcher Routine - Error: " + ex.Message + " @ " + DateAndTime.Now);
                 }
                 ProjectData.ClearProjectError();
             }
