@@ -174,12 +174,10 @@ namespace QVSImageService
             System.DateTime dteUtc;
             int intEventTime = 0;
             int intSleepTime = 0;
-            int intReminder = 0;
             int intLastEvent = 0;
             List<classElements> lstImageJobs = new List<classElements>();
             classElements cElements = default(classElements);
             List<string> imgJobsList = new List<string>();
-            string imgJob = "";
 
             // Until the diagnostics file is open, the catches below write to no file.
             fsLog = TextWriter.Null;
@@ -198,9 +196,8 @@ namespace QVSImageService
                 // BUILD CLASS LIST
                 imgJobsList = objQVS.GetImageJobsList();
 
-                foreach (string currentImgJob in imgJobsList)
+                foreach (string imgJob in imgJobsList)
                 {
-                    imgJob = currentImgJob;
                     cElements.imgClass = imgJob;
                     intSleepTime = objQVS.ImageLapseTime(imgJob);
                     if (intSleepTime > 1440)
@@ -295,9 +292,9 @@ namespace QVSImageService
                         if (intEventTime != intLastEvent)
                         {
                             intLastEvent = intEventTime;
-                            foreach (classElements currentCElements1 in lstImageJobs)
+                            foreach (classElements currentCElements in lstImageJobs)
                             {
-                                cElements = currentCElements1;
+                                cElements = currentCElements;
                                 blnEvent = true;
 
                                 // The cycle restarts at midnight UTC. Lapse 15 and delay 0 fire at
